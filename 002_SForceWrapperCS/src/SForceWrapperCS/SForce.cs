@@ -412,6 +412,11 @@ namespace SForce
             sRecords = "";
             int iRecord = 0;
 
+            if (m_qRecordCollection.records == null)
+            {
+                m_qRecordCollection.records = new sObject[0]; // a query that found nothing sends no records
+            }
+
             LogWrite("m_iRecordCount = " + m_iRecordCount);
             LogWrite("m_qRecordCollection size = " + m_qRecordCollection.records.Length);
             try
