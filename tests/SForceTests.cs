@@ -145,8 +145,9 @@ namespace Backend.Tests
         public void MoreThanOnePageAndMoreThan200RecordsInOneUpdateData()
         {
             SForce.SForce sf = Connect("alice@example.com", "secret");
-            string[] saIds = Lines(Post(sf, Enumerable.Range(0, 260).Select(i => "Add\tContact\tcl" + i + "\tLastName=N" + i).ToArray()))
-                .Select(l => l.Split('\t')[1]).ToArray();
+            string[] saLines = Lines(Post(sf, Enumerable.Range(0, 260).Select(i => "Add\tContact\tcl" + i + "\tLastName=N" + i).ToArray()));
+            Assert.Equal(Enumerable.Range(0, 260).Select(i => "cl" + i), saLines.Select(l => l.Split('\t')[0]));
+            string[] saIds = saLines.Select(l => l.Split('\t')[1]).ToArray();
             Assert.Equal(260, saIds.Distinct().Count(id => id.StartsWith("003")));
 
             Thread.Sleep(1100);

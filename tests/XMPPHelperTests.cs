@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using jabber.client;
 using Microsoft.Win32;
 using Xunit;
@@ -90,6 +91,17 @@ namespace Backend.Tests
       Process.BeginOutputReadLine();
     }
 
+    public string Output
+    {
+      get
+      {
+        lock (m_lines)
+        {
+          return string.Join("\n", m_lines);
+        }
+      }
+    }
+
     // True once sText has been printed iCount times, within 20 seconds
     public bool WaitFor(string sText, int iCount = 1)
     {
@@ -148,8 +160,9 @@ namespace Backend.Tests
       using (Helper helper = new Helper("-User=alice -Password=secret"))
       {
         Assert.True(helper.Process.WaitForExit(20000));
-        Assert.True(helper.WaitFor("XMPPHelper -PipeMode"));
-        Assert.False(helper.WaitFor("Connecting"));
+        helper.Process.WaitForExit();
+        Assert.Contains("XMPPHelper -PipeMode", helper.Output);
+        Assert.DoesNotContain("Connecting", helper.Output);
       }
     }
 
@@ -193,7 +206,8 @@ namespace Backend.Tests
       using (Helper helper = new Helper(Account("alice", "wrong")))
       {
         Assert.True(helper.WaitFor("OnAuthError()"));
-        Assert.False(helper.WaitFor("OnAuthenticate()"));
+        Thread.Sleep(1000);
+        Assert.DoesNotContain("OnAuthenticate()", helper.Output);
         Assert.False(helper.Process.HasExited);
       }
     }
@@ -234,7 +248,9 @@ namespace Backend.Tests
         Assert.True(helper.WaitFor("OnAuthenticate()", 4));
 
         pipes.Send("SEND", "1", "bob@localhost", "hello bob");
-        Assert.Equal("RECEIVE\n2\nalice@localhost/r1\nhello bob", ClPipe.Program.ReadMessage(pipes.Input));
+        Task<string> received = Task.Run(() => ClPipe.Program.ReadMessage(pipes.Input));
+        Assert.True(received.Wait(20000));
+        Assert.Equal("RECEIVE\n2\nalice@localhost/r1\nhello bob", received.Result);
         Assert.True(helper.WaitFor("PostMessage(hWnd=2, Msg=32772, wParam=0, lParam=0)"));
 
         pipes.Send("STOP", "2");
