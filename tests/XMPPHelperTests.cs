@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using jabber.client;
 using Microsoft.Win32;
 using Xunit;
@@ -248,9 +247,11 @@ namespace Backend.Tests
         Assert.True(helper.WaitFor("OnAuthenticate()", 4));
 
         pipes.Send("SEND", "1", "bob@localhost", "hello bob");
-        Task<string> received = Task.Run(() => ClPipe.Program.ReadMessage(pipes.Input));
-        Assert.True(received.Wait(20000));
-        Assert.Equal("RECEIVE\n2\nalice@localhost/r1\nhello bob", received.Result);
+        string sReceived = null;
+        Thread reader = new Thread(() => sReceived = ClPipe.Program.ReadMessage(pipes.Input));
+        reader.Start();
+        Assert.True(reader.Join(20000));
+        Assert.Equal("RECEIVE\n2\nalice@localhost/r1\nhello bob", sReceived);
         Assert.True(helper.WaitFor("PostMessage(hWnd=2, Msg=32772, wParam=0, lParam=0)"));
 
         pipes.Send("STOP", "2");
@@ -265,6 +266,7 @@ namespace Backend.Tests
     {
       string sFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(sFolder);
+      SetLogFolder(null);
       using (Helper helper = new Helper("-PipeMode"))
       using (Pipes pipes = new Pipes())
       {
