@@ -16,6 +16,7 @@ namespace SForceServer
     public class Server
     {
         private const string P = "urn:partner.soap.sforce.com";
+        private const string SO = "urn:sobject.partner.soap.sforce.com";
 
         // Each type: the Id prefix, then its fields as name:fieldType (string where no type is given)
         private static readonly Dictionary<string, string> Types = new Dictionary<string, string>
@@ -270,8 +271,8 @@ namespace SForceServer
 
         private string Save(bool bCreate, XmlElement so, string sUserId)
         {
-            string sType = bCreate ? so["type", "urn:sobject.partner.soap.sforce.com"]?.InnerText : TypeOf(so["Id", "urn:sobject.partner.soap.sforce.com"]?.InnerText);
-            Dictionary<string, string> record = bCreate ? new Dictionary<string, string>() : Find(so["Id", "urn:sobject.partner.soap.sforce.com"]?.InnerText);
+            string sType = bCreate ? so["type", SO]?.InnerText : TypeOf(so["Id", SO]?.InnerText);
+            Dictionary<string, string> record = bCreate ? new Dictionary<string, string>() : Find(so["Id", SO]?.InnerText);
             if (sType == null || !Types.ContainsKey(sType) || record == null)
             {
                 return Result(null, bCreate ? "invalid type: " + sType : "entity is deleted");

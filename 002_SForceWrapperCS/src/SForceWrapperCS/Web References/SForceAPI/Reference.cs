@@ -124,7 +124,6 @@ namespace SForceWrapper.SForceAPI {
     public partial class LoginResult {
         public string serverUrl;
         public string sessionId;
-        public string userId;
     }
 
     [XmlType(Namespace="urn:partner.soap.sforce.com")]
@@ -179,7 +178,6 @@ namespace SForceWrapper.SForceAPI {
 
     [XmlType(Namespace="urn:partner.soap.sforce.com")]
     public partial class DeletedRecord {
-        public DateTime deletedDate;
         public string id;
     }
 
