@@ -228,6 +228,16 @@ namespace Backend.Tests
         ClPipe.Program.WriteMessage(Output, string.Join("\n", fields));
       }
 
+      // The next message from XMPPHelper, read within 20 seconds
+      public string Read()
+      {
+        string sReceived = null;
+        Thread reader = new Thread(() => sReceived = ClPipe.Program.ReadMessage(Input));
+        reader.Start();
+        Assert.True(reader.Join(20000));
+        return sReceived;
+      }
+
       public void Dispose()
       {
         Output.Dispose();
@@ -246,18 +256,33 @@ namespace Backend.Tests
         pipes.Send("START", "2", "bob", "secret2", "localhost", "127.0.0.1", sPort, "r2");
         Assert.True(helper.WaitFor("OnAuthenticate()", 4));
 
+        // the server's error answer has no body: it comes through with an empty one
+        pipes.Send("SEND", "1", "nobody@localhost", "hello");
+        Assert.Equal("RECEIVE\n1\nnobody@localhost\n", pipes.Read());
+
         pipes.Send("SEND", "1", "bob@localhost", "hello bob");
-        string sReceived = null;
-        Thread reader = new Thread(() => sReceived = ClPipe.Program.ReadMessage(pipes.Input));
-        reader.Start();
-        Assert.True(reader.Join(20000));
-        Assert.Equal("RECEIVE\n2\nalice@localhost/r1\nhello bob", sReceived);
+        Assert.Equal("RECEIVE\n2\nalice@localhost/r1\nhello bob", pipes.Read());
         Assert.True(helper.WaitFor("PostMessage(hWnd=2, Msg=32772, wParam=0, lParam=0)"));
 
         pipes.Send("STOP", "2");
         Assert.True(helper.WaitFor("OnDisconnect()"));
         pipes.Send("QUIT");
         Assert.True(helper.Process.WaitForExit(20000));
+      }
+    }
+
+    [Fact]
+    public void PipeModeEndsWhenTheClClosesThePipes()
+    {
+      using (Helper helper = new Helper("-PipeMode"))
+      {
+        using (Pipes pipes = new Pipes())
+        {
+          pipes.Send("START", "1", "alice", "secret", "localhost", "127.0.0.1", m_prosody.Port.ToString(), "r3");
+          Assert.True(helper.WaitFor("OnAuthenticate()", 2));
+        }
+        Assert.True(helper.Process.WaitForExit(20000));
+        Assert.True(helper.WaitFor("OnDisconnect()"));
       }
     }
 

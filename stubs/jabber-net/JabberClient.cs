@@ -236,10 +236,7 @@ namespace jabber.client
           }
           return false;
         case "message":
-          if (el["body"] != null)
-          {
-            OnMessage?.Invoke(this, new Message { From = el.GetAttribute("from"), Body = el["body"].InnerText });
-          }
+          OnMessage?.Invoke(this, new Message { From = el.GetAttribute("from"), Body = el["body"]?.InnerText });
           return false;
       }
       return false;

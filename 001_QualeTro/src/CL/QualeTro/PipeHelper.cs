@@ -13,6 +13,7 @@ namespace XMPPHelper
 
     private NamedPipeServerStream OutputPipe;
     private NamedPipeServerStream InputPipe;
+    private bool InputClosed = false;
 
     public void CreatePipes()
     {
@@ -33,7 +34,7 @@ namespace XMPPHelper
     {
       get
       {
-        return InputPipe.IsConnected && OutputPipe.IsConnected;
+        return !InputClosed && InputPipe.IsConnected && OutputPipe.IsConnected;
       }
     }
 
@@ -70,8 +71,14 @@ namespace XMPPHelper
 
       try
       {
-        InputPipe.Read(bufferLength, 0, 4);
-        InputPipe.Read(bufferLength, 0, 4);
+        bufferLength = ReadBytes(4);
+        bufferLength = ReadBytes(4);
+        if (bufferLength.Length < 4)
+        {
+          // The CL has closed its end of the pipe
+          InputClosed = true;
+          return null;
+        }
         length = BitConverter.ToInt32(bufferLength, 0);
         if (length < 0)
         {

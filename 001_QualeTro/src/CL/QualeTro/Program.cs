@@ -253,7 +253,7 @@ namespace XMPPHelper
       {
         lock (this.MessagesList)
         {
-          MessagesList.Add(translateSend((string)msg.From) + "\n" + translateSend(msg.Body));
+          MessagesList.Add(translateSend((string)msg.From) + "\n" + translateSend(msg.Body ?? ""));
         }
       }
       else
@@ -331,6 +331,11 @@ namespace XMPPHelper
       while (bRun)
       {
         sData = PipeHelper.ReadString();
+        if (sData == null && !PipeHelper.IsConnected)
+        {
+          // The CL closed the pipe without a QUIT: quit all the same
+          sData = "QUIT";
+        }
         if (sData != null)
         {
           sValues = sData.Split('\n');
