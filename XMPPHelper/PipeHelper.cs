@@ -65,12 +65,13 @@ namespace XMPPHelper
     public string ReadString()
     {
       string sData = null;
-      byte[] bufferLength = new byte[4];
+      byte[] bufferLength = null;
       byte[] buffer = null;
       int length = 0;
 
       try
       {
+        // The full length comes first, then the length of the string, as WriteString sends them
         bufferLength = ReadBytes(4);
         bufferLength = ReadBytes(4);
         if (bufferLength.Length < 4)

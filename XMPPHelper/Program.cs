@@ -293,8 +293,8 @@ namespace XMPPHelper
 
     protected void Connect()
     {
-      Console.Out.WriteLine("Connecting to " + (User) + " (" + Host + ", " + Server + ")");
-      Log.log("Connecting to " + (User) + " (" + Host + ", " + Server + ")");
+      Console.Out.WriteLine("Connecting to " + User + " (" + Host + ", " + Server + ")");
+      Log.log("Connecting to " + User + " (" + Host + ", " + Server + ")");
 
       Client.Connect();
       Client.Login();
