@@ -257,8 +257,7 @@ namespace SForce
                 }
                 if ((cType != 'A' && cType != 'C') || m_iOwnerFilter == 0)
                 {
-                    GetUserInfoResult guir = null;
-                    guir = m_binding.getUserInfo();
+                    GetUserInfoResult guir = m_binding.getUserInfo();
                     sFilter = " where OwnerId = '" +
                               guir.userId + "'";
                 }
@@ -701,9 +700,7 @@ namespace SForce
                 {
                     sw = File.CreateText(m_sErrorLogPath);
                 }
-                System.Type type = e.GetType();
-                string exceptionName = type.FullName;
-                exceptionName = exceptionName.ToUpper();
+                string exceptionName = e.GetType().FullName.ToUpper();
                 sw.WriteLine("Encountered exception: " + exceptionName);
 
                 string sRecord = "<" + m_iErrorLogLine + "> (" + DateTime.Now.ToString() + ") " + sLogLine;
